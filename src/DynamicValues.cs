@@ -369,7 +369,7 @@ public partial class DynamicValues
 
     private sealed class PinnedHandles : IDisposable
     {
-        private List<GCHandle> handles;
+        private List<GCHandle> handles = new List<GCHandle>();
 
         public IntPtr PinObject(object value)
         {
