@@ -25,8 +25,8 @@ public partial class DynamicValues
         Print("ShiftLeft", () => IntegerValue.ShiftLeft(left, right));
         Print("ShiftRight arithmetic", () => IntegerValue.ShiftRight(left, right));
         Print("ShiftRight logical", () => IntegerValue.ShiftRight(left, unsignedRight));
-        Print("Minimum signed", () => IntegerValue.Minimum(left, right));
-        Print("Minimum unsigned", () => IntegerValue.Minimum(left, unsignedRight));
+        Print("Compare signed", () => IntegerValue.Compare(left, right));
+        Print("Compare unsigned", () => IntegerValue.Compare(left, unsignedRight));
         Print("NarrowToInt32", () => IntegerValue.NarrowToInt32(left));
         Print("NarrowToByte", () => ByteValue.NarrowToByte(left));
         Print("byte[] store", () =>

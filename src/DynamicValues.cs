@@ -86,7 +86,7 @@ public partial class DynamicValues
             return new IntegerValue(value.ToInt32() << (count.ToInt32() & 31));
         }
 
-        public static StackValue Minimum(StackValue left, StackValue right)
+        public static StackValue Compare(StackValue left, StackValue right)
         {
             int flags = 0;
             // Bit 16 on the right operand's tag selects an unsigned comparison, so -1 compares

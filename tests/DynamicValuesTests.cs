@@ -62,14 +62,14 @@ public partial class DynamicValues
         }
 
         [Fact]
-        public void MinimumGivesCompareFlagsSignedOrUnsigned()
+        public void CompareGivesFlagsSignedOrUnsigned()
         {
-            Assert.Equal(8, IntegerValue.Minimum(new IntegerValue(-1), new IntegerValue(1)).ToInt32());
-            Assert.Equal(0, IntegerValue.Minimum(new IntegerValue(-1), Tagged(1, 16)).ToInt32());
-            Assert.Equal(0, IntegerValue.Minimum(new IntegerValue(1), new IntegerValue(-1)).ToInt32());
-            Assert.Equal(8, IntegerValue.Minimum(new IntegerValue(1), Tagged(-1, 16)).ToInt32());
-            Assert.Equal(1, IntegerValue.Minimum(new IntegerValue(5), new IntegerValue(5)).ToInt32());
-            Assert.Equal(1, IntegerValue.Minimum(new IntegerValue(5), Tagged(5, 16)).ToInt32());
+            Assert.Equal(8, IntegerValue.Compare(new IntegerValue(-1), new IntegerValue(1)).ToInt32());
+            Assert.Equal(0, IntegerValue.Compare(new IntegerValue(-1), Tagged(1, 16)).ToInt32());
+            Assert.Equal(0, IntegerValue.Compare(new IntegerValue(1), new IntegerValue(-1)).ToInt32());
+            Assert.Equal(8, IntegerValue.Compare(new IntegerValue(1), Tagged(-1, 16)).ToInt32());
+            Assert.Equal(1, IntegerValue.Compare(new IntegerValue(5), new IntegerValue(5)).ToInt32());
+            Assert.Equal(1, IntegerValue.Compare(new IntegerValue(5), Tagged(5, 16)).ToInt32());
         }
 
         [Fact]
