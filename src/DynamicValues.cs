@@ -140,7 +140,7 @@ public partial class DynamicValues
         }
     }
 
-    private sealed partial class ObjectValue2 : StackValue
+    private sealed partial class PointerValue : StackValue
     {
         private object boxed;
 
@@ -170,7 +170,7 @@ public partial class DynamicValues
 
         public override StackValue Clone()
         {
-            return new ObjectValue2(boxed, valueType);
+            return new PointerValue(boxed, valueType);
         }
 
         public override object GetValue()

@@ -246,9 +246,9 @@ public partial class DynamicValues
         }
     }
 
-    private sealed partial class ObjectValue2
+    private sealed partial class PointerValue
     {
-        public ObjectValue2(object boxed, Type valueType)
+        public PointerValue(object boxed, Type valueType)
         {
             this.boxed = boxed;
             this.valueType = valueType;

@@ -111,12 +111,12 @@ public partial class DynamicValues
         }
     }
 
-    public class ObjectValue2Tests
+    public class PointerValueTests
     {
         [Fact]
         public unsafe void BoxedPointerLoadsAsNativeInt()
         {
-            StackValue value = new ObjectValue2(Pointer.Box((void*)0x123456789AL, typeof(int*)), typeof(int*));
+            StackValue value = new PointerValue(Pointer.Box((void*)0x123456789AL, typeof(int*)), typeof(int*));
             ValueBase native = value.ToValueBase();
             Assert.Equal(typeof(IntPtr), native.GetValueType());
             Assert.Equal(new IntPtr(0x123456789AL), native.GetValue());
@@ -125,7 +125,7 @@ public partial class DynamicValues
             Assert.True(value.ToBoolean());
             native.SetValue(new IntPtr(0x20));
             Assert.Equal(0x20L, native.ToInt64());
-            StackValue empty = new ObjectValue2(null, typeof(int*));
+            StackValue empty = new PointerValue(null, typeof(int*));
             Assert.Equal(0L, empty.ToInt64());
             Assert.False(empty.ToBoolean());
         }
