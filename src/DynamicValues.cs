@@ -160,7 +160,7 @@ public partial class DynamicValues
                 pointer = IntPtr.Zero;
             }
 
-            return new ArithmeticOps(pointer);
+            return new NativeIntValue(pointer);
         }
 
         public override Type GetValueType()
@@ -392,13 +392,13 @@ public partial class DynamicValues
         }
     }
 
-    private sealed partial class ArithmeticOps : ValueBase
+    private sealed partial class NativeIntValue : ValueBase
     {
         private IntPtr nativeValue;
 
         private StackValue inner;
 
-        public ArithmeticOps(IntPtr value)
+        public NativeIntValue(IntPtr value)
         {
             nativeValue = value;
             inner = CreateFromPointer(nativeValue);
@@ -423,7 +423,7 @@ public partial class DynamicValues
 
         public override StackValue Clone()
         {
-            return new ArithmeticOps(nativeValue);
+            return new NativeIntValue(nativeValue);
         }
 
         public override object GetValue()
