@@ -129,7 +129,7 @@ public partial class DynamicValues
             int flags = 0;
             // Negative inputs widen to values above int.MaxValue and so also get flag 4. The low
             // 32 bits are kept either way, so 0x100000005 yields 5 with flag 4.
-            if (raw > (ulong)int.MaxValue)
+            if (raw > int.MaxValue)
             {
                 flags |= 4;
             }
@@ -259,12 +259,12 @@ public partial class DynamicValues
             // they also get flag 4. For example, 200 passes unsigned but is flagged signed.
             if ((value.GetTag() & 16) != 0)
             {
-                if (raw > 255UL)
+                if (raw > byte.MaxValue)
                 {
                     flags |= 4;
                 }
             }
-            else if (raw > 127UL)
+            else if (raw > (ulong)sbyte.MaxValue)
             {
                 flags |= 4;
             }
